@@ -3,6 +3,8 @@ namespace WindroseServerManager.Core.Events;
 /// <summary>
 /// Base type for every lifecycle transition emitted by the manager.
 /// Pure data – no I/O, no Process.
+/// A typed event about something that happened to the server or the manager.
+/// All concrete events derive from this record and carry the time they occurred.
 /// </summary>
 public abstract record ServerEvent(DateTimeOffset Timestamp);
 
@@ -29,3 +31,47 @@ public sealed record ServerCrashed(DateTimeOffset Timestamp, int ExitCode, TimeS
 /// </summary>
 public sealed record ServerStartFailed(DateTimeOffset Timestamp, string Reason)
     : ServerEvent(Timestamp);
+
+public enum PlayerCountDirection
+{
+    Up,
+    Down
+}
+
+public enum RestartReason
+{
+    Scheduled,
+    Crash,
+    Manual,
+    PakChange,
+    Empty
+}
+
+/// <summary>
+/// Gives the reason a pending restart was not carried out.
+/// </summary>
+public enum RestartAbortReason
+{
+    PlayersOnline,
+    RecentlyRestarted,
+    Manual
+}
+
+/// <summary>
+/// Gives the reason a scheduled task did not run at its time.
+/// </summary>
+public enum ScheduledTaskMissReason
+{
+    ServerDown,
+    Overlap
+}
+
+/// <summary>
+/// Which well-known file a config change refers to.
+/// </summary>
+public enum ConfigFileKind
+{
+    SettingsIni,
+    ServerDescription,
+    BanList
+}
