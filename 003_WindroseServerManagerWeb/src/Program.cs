@@ -7,6 +7,9 @@ using Microsoft.AspNetCore.Components.Web;
 using Serilog;
 using WindroseServerManager.Core.Config;
 using WindroseServerManager.Core.Events;
+using WindroseServerManager.Discord;
+using WindroseServerManager.Hub;
+using WindroseServerManager.Scheduling;
 using WindroseServerManager.Web.Components;
 using WindroseServerManager.Web.Infrastructure;
 
@@ -20,6 +23,10 @@ internal class Program
     public static void Main(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
+        // Operator overrides (password, RCON, webhooks) live beside appsettings.json and win over it.
+        builder.Configuration.AddJsonFile("appsettings.Local.json", optional: true, reloadOnChange: true);
+        // Lets UseStaticFiles serve the framework's blazor.web.js from a build, not only from a publish.
+        builder.WebHost.UseStaticWebAssets();
         // Run as Windows Service when installed; harmless when run from a desktop session.
         builder.Host.UseWindowsService(options => options.ServiceName = "WindroseServerManager");
 
@@ -43,56 +50,41 @@ internal class Program
         var password = builder.Configuration["Auth:Password"];
         // Cookie lifetime in days, with 7 used when the key is absent; it feeds ExpireTimeSpan
         // below.
-        var cookieDays = builder.Configuration.GetValue<int>("Auth:CookieDays", 7);
+        var cookieDays = builder.Configuration.GetValue<int>("Auth:CookieLifetimeDays", 7);
 
         // ---- Core services
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
+        // MainLayout's AuthorizeView reads the signed-in user from this cascade.
+        builder.Services.AddCascadingAuthenticationState();
         // These three forward to the concrete tracker or store singletons, so each interface
         // resolves to that singleton's one instance rather than a second copy.
         builder.Services.AddSingleton<WindroseServerManager.Core.IServerStatus>(sp => sp.GetRequiredService<ServerStatusTracker>());
         builder.Services.AddSingleton<WindroseServerManager.Core.IPlayerList>(sp => sp.GetRequiredService<PlayerListTracker>());
         builder.Services.AddSingleton<WindroseServerManager.Core.IPlayerNameLookup>(sp => sp.GetRequiredService<PlayerNameStore>());
-        // Built eagerly with a limit of 100 recent requests, so the container shares this instance
-        // and never constructs or disposes another.
-        builder.Services.AddSingleton(new AdminRequestTracker(maxRecent: 100));
-        builder.Services.AddSingleton<ActiveSessionTracker>();
-        builder.Services.AddSingleton<LanguageService>();
-        builder.Services.AddSingleton<MetricsRegistry>();
+        builder.Services.AddSingleton<ServerStatusTracker>();
+        builder.Services.AddSingleton<PlayerListTracker>();
+        builder.Services.AddSingleton<PlayerNameStore>();
+        builder.Services.AddSingleton<AuditLogWriter>();
+        builder.Services.AddSingleton<PlayerNameObservedSubscriber>();
+        builder.Services.AddHttpContextAccessor();
         builder.Services.AddSingleton<AdminActionLog>();
-        // IEventBus + IHealthCheck wiring.
-        // CompositeEventBus  fans every Publish to all registered IEventSink processors.
-        // HealthCheckStore   converts WSM's anonymous-object health snapshots into typed records.
-        builder.Services.AddSingleton<IEventBus, CompositeEventBus>();
-        builder.Services.AddSingleton<WindroseServerManager.Core.IHealthCheck, HealthCheckStore>();
+        builder.Services.AddSingleton<IEventBus, InMemoryEventBus>();
 
-        // ---- Discord integration
-        builder.Services.AddSingleton<WindroseServerManager.Discord.DiscordChannelStore>();
-        builder.Services.AddSingleton<WindroseServerManager.Discord.ScheduleStore>();
-        builder.Services.AddSingleton<WindroseServerManager.Discord.WebhookAnnouncer>();
-        builder.Services.AddSingleton<WindroseServerManager.Discord.ScheduleRunner>();
+        // ---- Discord integration and scheduler
+        builder.Services.AddWindroseDiscord();
+        builder.Services.AddWindroseScheduler();
 
-        // ---- Event hub + broadcaster
-        builder.Services.AddSingleton<WindroseServerManager.Hub.ServerEventsClient>();
-        builder.Services.AddSingleton<WindroseServerManager.Hub.DashboardBroadcaster>();
-        builder.Services.AddSingleton<WindroseServerManager.Hub.ConfigChangeFlag>();
+        // ---- Hub agent
+        builder.Services.AddWindroseHubAgent();
 
-        // ---- Discord bot (OPTIONAL — manager runs without it)
-        builder.Services.AddSingleton<WindroseServerManager.Discord.Bot.DiscordBotState>();
-        builder.Services.AddSingleton<WindroseServerManager.Core.IChatBackfill, WindroseServerManager.Discord.Bot.ChatBackfill>();
-        builder.Services.AddHostedService<WindroseServerManager.Discord.Bot.DiscordBotService>();
-
-        // ---- Process / log-tail / rcon / backup engines
-        builder.Services.AddSingleton(new WindroseServerManager.Process.ProcessManager());
-        builder.Services.AddSingleton(new WindroseServerManager.LogTail.LogTailer());
+        // ---- Process / rcon engines: each interface resolves to the one singleton
+        builder.Services.AddSingleton<WindroseServerManager.Process.ProcessManager>();
+        builder.Services.AddSingleton<WindroseServerManager.Process.IProcessSupervisor>(sp => sp.GetRequiredService<WindroseServerManager.Process.ProcessManager>());
         builder.Services.AddSingleton<WindroseServerManager.Rcon.RconClient>();
-        builder.Services.AddSingleton<BackupRunner>();
-        builder.Services.AddSingleton<ConfigSaveRunner>();
+        builder.Services.AddSingleton<WindroseServerManager.Rcon.IRconClient>(sp => sp.GetRequiredService<WindroseServerManager.Rcon.RconClient>());
 
-        // ---- Wire the new manager to log-tail + status updates
+        // ---- Wire the manager to RCON status updates
         builder.Services.AddHostedService<WindroseManagerWorker>();
-
-        // ---- Auto-update system
-        builder.Services.AddSingleton<UpdateService>();
 
         // ---- Cookie authentication for the admin UI
         builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
@@ -216,9 +208,16 @@ internal class Program
         // This resolves the same singleton bus that the login endpoint receives, so the diagnostic
         // handler sees those audit events too.
         var bus = app.Services.GetRequiredService<WindroseServerManager.Core.Events.IEventBus>();
+        // Built now rather than on first use: the trackers replay only the bus's last 200 events and
+        // the status tracker stamps the manager's start time; the audit writer and the name
+        // subscriber must see every event from the start.
+        app.Services.GetRequiredService<ServerStatusTracker>();
+        app.Services.GetRequiredService<PlayerListTracker>();
+        app.Services.GetRequiredService<AuditLogWriter>();
+        app.Services.GetRequiredService<PlayerNameObservedSubscriber>();
         // Subscribing to the ServerEvent base type logs every event published, including login
         // attempts.
-        bus.Subscribe<WindroseServerManager.Core.Events.ServerEvent>(evt =>
+        bus.Subscribe(evt =>
         {
             diagLogger.LogInformation("BUS {EventType} {Detail}",
                 evt.GetType().Name, evt);

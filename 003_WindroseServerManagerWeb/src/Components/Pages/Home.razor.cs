@@ -85,7 +85,7 @@ public partial class Home : IDisposable
         Audit.Log("server.restart", detail: $"reason='{reason ?? "(none)"}', delay={(delay?.TotalMinutes ?? 0):F0}m");
         await RunSupervisorOp(msg, async () =>
         {
-            await Supervisor.RestartServerAsync(RestartReason.NaturalCycle, reason, delay);
+            await Supervisor.RestartServerAsync(RestartReason.Manual, reason, delay);
         });
     }
 
