@@ -189,7 +189,7 @@ internal class Program
             var principal = new System.Security.Claims.ClaimsPrincipal(identity);
             await ctx.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme, principal);
             return Results.Redirect("/", permanent: false, preserveMethod: false);
-        }).DisableAntiforgery();
+        }).DisableAntiforgery().AllowAnonymous();
 
         // Logout can also be posted from the plain form, so antiforgery is disabled here as well.
         app.MapPost("/api/logout", async (HttpContext ctx) =>

@@ -1,0 +1,67 @@
+using System.Net;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+
+namespace WindroseServerManager.Web.Tests;
+
+/// <summary>
+/// The manager as Program.Main composes it, served in memory.
+/// </summary>
+public sealed class ManagerSiteTests
+{
+    private static readonly WebApplicationFactory<Program> _factory = new();
+
+    [Theory]
+    [InlineData("/", "Dashboard")]
+    [InlineData("/players", "Players")]
+    [InlineData("/bans", "Ban management")]
+    [InlineData("/console", "Manual RCON console")]
+    [InlineData("/logs", "Logs")]
+    [InlineData("/schedules", "Scheduled tasks")]
+    [InlineData("/announce", "Send announcement")]
+    [InlineData("/integrations", "Discord webhooks")]
+    [InlineData("/routing", "Event routing")]
+    [InlineData("/login", "Sign in")]
+    public async Task Every_page_of_the_menu_is_served(string path, string heading)
+    {
+        var response = await _factory.CreateClient().GetAsync(path);
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains(heading, await response.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task An_unknown_address_shows_the_not_found_page_with_404()
+    {
+        var response = await _factory.CreateClient().GetAsync("/no-such-page");
+
+        Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+        Assert.Contains("Not found", await response.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task With_a_password_set_anonymous_requests_go_to_login_and_the_right_password_signs_in()
+    {
+        using var site = _factory.WithWebHostBuilder(b => b.UseSetting("Auth:Password", "s3cret"));
+        var client = site.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+
+        var anonymous = await client.GetAsync("/players");
+        Assert.Equal(HttpStatusCode.Redirect, anonymous.StatusCode);
+        Assert.StartsWith("/login", anonymous.Headers.Location!.PathAndQuery);
+
+        var wrong = await client.PostAsync("/api/login", Form("nope"));
+        Assert.Equal("/login?bad=1", wrong.Headers.Location!.OriginalString);
+
+        var right = await client.PostAsync("/api/login", Form("s3cret"));
+        Assert.Equal("/", right.Headers.Location!.OriginalString);
+        var cookie = right.Headers.GetValues("Set-Cookie").Single(c => c.StartsWith("wsm-auth="));
+
+        var request = new HttpRequestMessage(HttpMethod.Get, "/players");
+        request.Headers.Add("Cookie", cookie.Split(';')[0]);
+        var signedIn = await client.SendAsync(request);
+        Assert.Equal(HttpStatusCode.OK, signedIn.StatusCode);
+    }
+
+    private static FormUrlEncodedContent Form(string password) =>
+        new(new Dictionary<string, string> { ["password"] = password });
+}
