@@ -31,11 +31,7 @@ internal sealed class DiscordAnnouncer : IDiscordAnnouncer
             return new IDiscordAnnouncer.Result(false, 0, "message body required");
 
         // Dashboard store wins over the configured list; falls back to AppSettings.
-        var ch =
-            _store.Snapshot().FirstOrDefault(c => string.Equals(c.Name, channelName, StringComparison.OrdinalIgnoreCase))
-            ??
-            _settings.CurrentValue.DiscordChannels.FirstOrDefault(c =>
-                string.Equals(c.Name, channelName, StringComparison.OrdinalIgnoreCase));
+        var ch = DiscordChannelLookup.Find(_store, _settings.CurrentValue, channelName);
         // A channel found in the store with an empty webhook does not fall through to AppSettings;
         // the store match wins even when unusable.
         if (ch is null || string.IsNullOrWhiteSpace(ch.WebhookUrl))
@@ -43,7 +39,7 @@ internal sealed class DiscordAnnouncer : IDiscordAnnouncer
                 false, 0, $"channel '{channelName}' not configured or has no webhook URL");
         // Placeholder URLs are caught here so a seeded or example entry fails with a clear message
         // instead of an HTTP error.
-        if (ch.WebhookUrl.Contains("REPLACE/ME", StringComparison.OrdinalIgnoreCase))
+        if (DiscordChannelLookup.IsPlaceholder(ch.WebhookUrl))
             return new IDiscordAnnouncer.Result(
                 false, 0, $"channel '{channelName}' has a placeholder webhook URL — set a real one via /integrations");
 
