@@ -41,12 +41,11 @@ public sealed class RoutingRuleStore
     /// </summary>
     public void SetChannelsForEvent(string eventType, List<string> channels)
     {
-        var rule = new EventRoutingRule { EventType = eventType, Channels = channels.ToList() };
         lock (_gate)
         {
-            var idx = _rules.FindIndex(r => string.Equals(r.EventType, eventType, StringComparison.OrdinalIgnoreCase));
-            if (idx >= 0) _rules[idx] = rule;
-            else _rules.Add(rule);
+            var rule = _rules.Find(r => string.Equals(r.EventType, eventType, StringComparison.OrdinalIgnoreCase));
+            if (rule is null) _rules.Add(rule = new EventRoutingRule { EventType = eventType });
+            rule.Channels = channels.ToList();
             SaveLocked();
         }
     }
