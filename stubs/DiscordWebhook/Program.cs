@@ -4,6 +4,7 @@
 // received.jsonl in the working directory (this folder under `dotnet run`) or --received PATH, and
 // answers 204.
 // Listens on http://127.0.0.1:5090 unless --urls says otherwise.
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -12,6 +13,7 @@ if (string.IsNullOrEmpty(builder.Configuration["urls"]))
     builder.WebHost.UseUrls("http://127.0.0.1:5090");
 var receivedPath = Path.GetFullPath(builder.Configuration["received"] ?? "received.jsonl");
 var fileGate = new object();
+var lineOpts = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
 var app = builder.Build();
 
@@ -34,7 +36,7 @@ app.MapPost("/api/webhooks/{id}/{token}", async (string id, HttpRequest request)
         ["received"] = DateTimeOffset.UtcNow,
         ["webhook"] = id,
         ["message"] = message,
-    }.ToJsonString();
+    }.ToJsonString(lineOpts);
     Console.WriteLine(line);
     lock (fileGate) File.AppendAllText(receivedPath, line + Environment.NewLine);
     return Results.NoContent();
