@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace WindroseServerManager.Hub;
@@ -42,4 +43,29 @@ public sealed class PingPongMessage {
     /// Defaults to ping; set Type to pong when answering, so one class covers both frames.
     /// </summary>
     [JsonPropertyName("type")] public string Type { get; set; } = HubProtocol.TypePing;
+}
+
+/// <summary>A bus event forwarded to the Hub: its type name and the event itself as JSON.</summary>
+public sealed class EventMessage {
+    [JsonPropertyName("type")] public string Type { get; set; } = HubProtocol.TypeEvent;
+    [JsonPropertyName("eventType")] public string EventType { get; set; } = "";
+    [JsonPropertyName("payload")] public JsonElement Payload { get; set; }
+}
+
+/// <summary>The Hub asks this manager to run a console command on its server.</summary>
+public sealed class CommandMessage {
+    [JsonPropertyName("type")] public string Type { get; set; } = HubProtocol.TypeCommand;
+    [JsonPropertyName("id")] public string Id { get; set; } = "";
+    [JsonPropertyName("command")] public string Command { get; set; } = "";
+}
+
+/// <summary>
+/// Answer to a <see cref="CommandMessage"/> with the same id: the server's reply, or the error
+/// when the command could not be run.
+/// </summary>
+public sealed class CommandResultMessage {
+    [JsonPropertyName("type")] public string Type { get; set; } = HubProtocol.TypeCommandResult;
+    [JsonPropertyName("id")] public string Id { get; set; } = "";
+    [JsonPropertyName("output")] public string? Output { get; set; }
+    [JsonPropertyName("error")] public string? Error { get; set; }
 }
