@@ -69,18 +69,21 @@ public sealed class SchedulerService : BackgroundService
                 // Next occurrence is taken from now, so a wake just after a fire time skips that
                 // occurrence.
                 var wait = next.Value - DateTimeOffset.UtcNow;
+                var woken = false;
                 if (wait > TimeSpan.Zero)
                 {
                     // Sleep until the next fire time, but wake early on a "schedules changed" signal
                     // so newly-added cron entries get recomputed promptly.
-                    await WaitOrWake(wait, stoppingToken).ConfigureAwait(false);
+                    woken = await WaitOrWake(wait, stoppingToken).ConfigureAwait(false);
                 }
 
                 // We may have woken early because of a schedule change; in that case loop and
-                // recompute. Only fire once the target time has actually passed.
+                // recompute. Fire once the wait for the target time has run out.
                 if (schedule is null) continue;
-                // Reached after an early wake; looping recomputes instead of firing ahead of time.
-                if (next.Value > DateTimeOffset.UtcNow) continue;
+                // Reached after an early wake; looping recomputes instead of firing ahead of time. A
+                // timeout that ends a hair before the fire time (its milliseconds are truncated) still
+                // fires: recomputing from a now past that time would skip the occurrence.
+                if (woken && next.Value > DateTimeOffset.UtcNow) continue;
 
                 // Only one schedule fires per pass; another due at the same instant is picked up
                 // on the next computation.
@@ -182,13 +185,13 @@ public sealed class SchedulerService : BackgroundService
         }
     }
 
-    private async Task WaitOrWake(TimeSpan d, CancellationToken ct)
+    private async Task<bool> WaitOrWake(TimeSpan d, CancellationToken ct)
     {
-        if (d <= TimeSpan.Zero) return;
+        if (d <= TimeSpan.Zero) return false;
         try
         {
-            // Returns on timeout or wake alike; the caller rechecks the clock to tell which.
-            await _wake.WaitAsync(d, ct).ConfigureAwait(false);
+            // True when woken by a schedule change, false when the time ran out.
+            return await _wake.WaitAsync(d, ct).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
