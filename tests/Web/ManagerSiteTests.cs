@@ -1,6 +1,8 @@
 using System.Net;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using WindroseServerManager.Core.Events;
 
 namespace WindroseServerManager.Web.Tests;
 
@@ -22,6 +24,7 @@ public sealed class ManagerSiteTests
     [InlineData("/integrations", "Discord webhooks")]
     [InlineData("/routing", "Event routing")]
     [InlineData("/login", "Sign in")]
+    [InlineData("/Error", "An error occurred while processing your request")]
     public async Task Every_page_of_the_menu_is_served(string path, string heading)
     {
         var response = await _factory.CreateClient().GetAsync(path);
@@ -60,6 +63,22 @@ public sealed class ManagerSiteTests
         request.Headers.Add("Cookie", cookie.Split(';')[0]);
         var signedIn = await client.SendAsync(request);
         Assert.Equal(HttpStatusCode.OK, signedIn.StatusCode);
+    }
+
+    [Fact]
+    public async Task Repeated_wrong_passwords_lock_the_client_out_and_are_audited()
+    {
+        using var site = _factory.WithWebHostBuilder(b => b.UseSetting("Auth:Password", "s3cret"));
+        var client = site.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+
+        for (var i = 0; i < 5; i++)
+            Assert.Equal("/login?bad=1", (await client.PostAsync("/api/login", Form("nope"))).Headers.Location!.OriginalString);
+        var locked = await client.PostAsync("/api/login", Form("s3cret"));
+
+        Assert.Equal("/login?locked=1", locked.Headers.Location!.OriginalString);
+        Assert.Contains(site.Services.GetRequiredService<IEventBus>().RecentEvents(), e => e is ManagerStarted);
+        var audit = File.ReadAllLines(Path.Combine("data", "audit.log"));
+        Assert.Contains(audit, l => l.Contains("\"auth.login.locked\""));
     }
 
     private static FormUrlEncodedContent Form(string password) =>

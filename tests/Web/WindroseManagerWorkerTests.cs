@@ -100,6 +100,27 @@ public sealed class WindroseManagerWorkerTests : IDisposable
         Assert.DoesNotContain(_bus.RecentEvents(), e => e is PlayerLeft or PlayerJoined or PlayerCountChanged);
     }
 
+    [Fact]
+    public async Task The_dashboard_status_and_the_online_list_follow_the_polls()
+    {
+        using var status = new ServerStatusTracker(_bus);
+        _rcon.Online(A);
+        await _worker.PollOnceAsync(default);
+        // Built late, the list replays what the bus retained.
+        using var online = new PlayerListTracker(_bus);
+        _rcon.Online(B);
+        await _worker.PollOnceAsync(default);
+        // An answer without the counts keeps the last known ones.
+        _rcon.Info = "Server Name: Demo";
+        await _worker.PollOnceAsync(default);
+
+        Assert.Equal(("Demo", 1, 8), (status.ServerName, status.PlayerCount, status.MaxPlayerCount));
+        Assert.Equal(new[] { B }, online.Snapshot().Select(p => p.AccountId));
+        _bus.Publish(new RconConnected(DateTimeOffset.UtcNow, "x"));
+        _bus.Publish(new RconAuthFailed(DateTimeOffset.UtcNow, "x"));
+        Assert.False(status.RconConnected);
+    }
+
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
     private sealed class FakeRcon : IRconClient
