@@ -27,6 +27,10 @@ public sealed class SchedulerService : BackgroundService
     /// Max count 1 means repeated wakes collapse into one pending signal.
     /// </summary>
     private readonly SemaphoreSlim _wake = new(0, 1);   // wake signal for "schedule added"
+    // The instant that fired last and the schedules fired for it, so that another schedule due at
+    // it still fires once and none fires twice.
+    private DateTimeOffset? _instant;
+    private readonly HashSet<string> _firedAtInstant = new();
 
     public SchedulerService(
         ScheduleStore store,
@@ -59,6 +63,8 @@ public sealed class SchedulerService : BackgroundService
             {
                 // Find the next earliest occurrence; sleep until then or until the cron list changes.
                 var (next, schedule) = ComputeNext();
+                // Once no schedule is left due at the instant that fired last, that instant is over.
+                if (next != _instant) { _instant = null; _firedAtInstant.Clear(); }
                 if (next is null)
                 {
                     // No schedules — idle for ~an hour or until someone pokes the wake signal.
@@ -87,6 +93,8 @@ public sealed class SchedulerService : BackgroundService
 
                 // Only one schedule fires per pass; another due at the same instant is picked up
                 // on the next computation.
+                _instant = next;
+                _firedAtInstant.Add(schedule.Id);
                 await FireScheduleAsync(schedule, stoppingToken).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { break; }
@@ -121,7 +129,16 @@ public sealed class SchedulerService : BackgroundService
                 var expr = CronExpression.Parse(s.Cron);
                 // Occurrences follow local wall-clock time, including daylight-saving shifts,
                 // though the result is a UTC offset.
-                occ = expr.GetNextOccurrence(DateTimeOffset.UtcNow, TimeZoneInfo.Local);
+                var from = DateTimeOffset.UtcNow;
+                var inclusive = false;
+                if (_instant is { } t)
+                {
+                    // One still due at the instant that fired last fires at it; one fired for it
+                    // waits for its next occurrence, even if the clock has not quite reached it.
+                    inclusive = !_firedAtInstant.Contains(s.Id) && expr.GetNextOccurrence(t, TimeZoneInfo.Local, true) == t;
+                    if (inclusive || from < t) from = t;
+                }
+                occ = expr.GetNextOccurrence(from, TimeZoneInfo.Local, inclusive);
             }
             catch (Exception ex)
             {

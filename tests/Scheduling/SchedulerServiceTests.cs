@@ -16,31 +16,28 @@ public sealed class SchedulerServiceTests : IDisposable
         new(store, _supervisor, _bus, NullLogger<SchedulerService>.Instance);
 
     [Fact]
-    public async Task At_fire_time_a_restart_goes_through_the_supervisor_and_an_announcement_onto_the_bus()
+    public async Task At_a_shared_fire_time_a_restart_goes_through_the_supervisor_and_an_announcement_onto_the_bus_once_each()
     {
-        var restarts = new ScheduleStore(Path.Combine(_dir, "restarts.json"));
-        var restart = restarts.Add(new RestartSchedule
+        var store = new ScheduleStore(Path.Combine(_dir, "schedules.json"));
+        var restart = store.Add(new RestartSchedule
         {
             Name = "Nightly", Cron = "* * * * *", Kind = ScheduleKind.Restart, Reason = "maintenance", CountdownMinutes = 5,
         });
-        var announcements = new ScheduleStore(Path.Combine(_dir, "announcements.json"));
-        announcements.Add(new RestartSchedule { Name = "Hello", Cron = "* * * * *", Kind = ScheduleKind.Announcement, Reason = "Reset at noon" });
+        store.Add(new RestartSchedule { Name = "Hello", Cron = "* * * * *", Kind = ScheduleKind.Announcement, Reason = "Reset at noon" });
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(70));
-        var first = Service(restarts);
-        var second = Service(announcements);
-        await first.StartAsync(cts.Token);
-        await second.StartAsync(cts.Token);
+        var service = Service(store);
+        await service.StartAsync(cts.Token);
 
         while (!cts.IsCancellationRequested && (_supervisor.Calls.IsEmpty || _bus.Events.IsEmpty))
             await Task.Delay(200);
-        await first.StopAsync(CancellationToken.None);
-        await second.StopAsync(CancellationToken.None);
+        await Task.Delay(1000);
+        await service.StopAsync(CancellationToken.None);
 
         var call = Assert.Single(_supervisor.Calls);
         Assert.Equal((RestartReason.Manual, "Nightly: maintenance", (TimeSpan?)TimeSpan.FromMinutes(5)), call);
         var announced = Assert.IsType<ScheduledAnnouncementFired>(Assert.Single(_bus.Events));
         Assert.Equal("Reset at noon", announced.Template);
-        Assert.NotNull(new ScheduleStore(restarts.FilePath).Snapshot().Single(s => s.Id == restart.Id).LastFiredAt);
+        Assert.NotNull(new ScheduleStore(store.FilePath).Snapshot().Single(s => s.Id == restart.Id).LastFiredAt);
     }
 
     [Fact]
