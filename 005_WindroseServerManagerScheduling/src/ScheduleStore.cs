@@ -48,7 +48,9 @@ public sealed class ScheduleStore
         }
         catch (Exception)
         {
-            // Corrupt or unreadable file — keep the current list rather than crash the manager.
+            // Corrupt or unreadable file — keep the current list rather than crash the manager,
+            // and set the file aside so the next save does not overwrite it.
+            System.IO.File.Move(_path, _path + ".corrupt", overwrite: true);
         }
     }
 

@@ -44,7 +44,8 @@ public sealed class DiscordChannelStore
                         ?? new List<DiscordChannel>();
             lock (_gate) _channels = fresh;
         }
-        catch { /* tolerate */ }
+        // An unreadable file is set aside, so the next save does not overwrite it.
+        catch { File.Move(_path, _path + ".corrupt", overwrite: true); }
     }
 
     public void AddOrUpdate(DiscordChannel ch)

@@ -88,7 +88,8 @@ internal sealed class DiscordEventRouter : BackgroundService
 
     /// <summary>
     /// The channels of every rule whose event type is the event's type name (any case) or "*",
-    /// each once, with its webhook. Unknown channels and empty or placeholder webhooks are skipped.
+    /// each once, with its webhook; a "*" channel stands for every channel. Unknown channels and
+    /// empty or placeholder webhooks are skipped.
     /// </summary>
     internal List<(string Channel, string Url)> Targets(ServerEvent evt)
     {
@@ -98,6 +99,7 @@ internal sealed class DiscordEventRouter : BackgroundService
         foreach (var name in _rules.Snapshot()
                      .Where(r => r.EventType == "*" || string.Equals(r.EventType, type, StringComparison.OrdinalIgnoreCase))
                      .SelectMany(r => r.Channels)
+                     .SelectMany(n => n == "*" ? _channels.Snapshot().Concat(settings.DiscordChannels).Select(c => c.Name) : new[] { n })
                      .Distinct(StringComparer.OrdinalIgnoreCase))
         {
             var url = DiscordChannelLookup.Find(_channels, settings, name)?.WebhookUrl;

@@ -23,7 +23,8 @@ public sealed class RoutingRuleStore
         if (File.Exists(_path))
         {
             try { _rules = JsonSerializer.Deserialize<List<EventRoutingRule>>(File.ReadAllText(_path), JsonOpts) ?? new(); }
-            catch { /* tolerate */ }
+            // An unreadable file is set aside, so the next save does not overwrite it.
+            catch { File.Move(_path, _path + ".corrupt", overwrite: true); }
             return;
         }
         if (seed is not null) { _rules = seed.Select(Clone).ToList(); SaveLocked(); }

@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using WindroseServerManager.Core.Events;
+using WindroseServerManager.Web.Infrastructure;
 
 namespace WindroseServerManager.Web.Tests;
 
@@ -79,6 +80,16 @@ public sealed class ManagerSiteTests
         Assert.Contains(site.Services.GetRequiredService<IEventBus>().RecentEvents(), e => e is ManagerStarted);
         var audit = File.ReadAllLines(Path.Combine("data", "audit.log"));
         Assert.Contains(audit, l => l.Contains("\"auth.login.locked\""));
+    }
+
+    [Fact]
+    public void Concurrent_failures_from_one_client_are_each_counted()
+    {
+        var limiter = new LoginRateLimiter(new LoginRateLimiter.Settings(100_000, TimeSpan.FromHours(1), TimeSpan.FromMinutes(1)));
+
+        Parallel.For(0, 20_000, _ => limiter.RecordFailure("client"));
+
+        Assert.Equal(20_001, limiter.RecordFailure("client"));
     }
 
     private static FormUrlEncodedContent Form(string password) =>

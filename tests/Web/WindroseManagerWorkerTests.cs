@@ -121,6 +121,20 @@ public sealed class WindroseManagerWorkerTests : IDisposable
         Assert.False(status.RconConnected);
     }
 
+    [Fact]
+    public async Task An_unreadable_profiles_file_is_set_aside_before_the_next_poll_saves()
+    {
+        var path = Path.Combine(_dir, "profiles.json");
+        File.WriteAllText(path, "[{\"AccountId\": ");
+        var worker = new WindroseManagerWorker(_rcon, _bus, new PlayerNameStore(path), new Monitor(_settings), NullLogger<WindroseManagerWorker>.Instance);
+        _rcon.Online(A);
+
+        await worker.PollOnceAsync(default);
+
+        Assert.Equal("[{\"AccountId\": ", File.ReadAllText(path + ".corrupt"));
+        Assert.Equal(A, new PlayerNameStore(path).Snapshot().Single().AccountId);
+    }
+
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
     private sealed class FakeRcon : IRconClient

@@ -49,22 +49,24 @@ public sealed class LoginRateLimiter
     {
         if (string.IsNullOrEmpty(ip)) return 0;
         var now = DateTimeOffset.UtcNow;
-        // The List inside IpState is not thread-safe, so concurrent failures from one address can
-        // race on it.
-        var state = _state.AddOrUpdate(ip,
-            _ => new IpState { Failures = new List<DateTimeOffset> { now } },
-            (_, existing) => { existing.Failures.Add(now); return existing; });
+        // The List inside IpState is not thread-safe, so concurrent failures from one address
+        // take turns on it.
+        var state = _state.GetOrAdd(ip, _ => new IpState());
+        lock (state)
+        {
+            state.Failures.Add(now);
 
-        // Prune attempts outside the window, then re-check the lockout budget and extend the
-        // lockout if the window is still saturated.
-        var cutoff = now - _s.Window;
-        state.Failures.RemoveAll(t => t < cutoff);
-        // With defaults, the fifth failure within 15 minutes sets LockoutUntil to now plus 15
-        // minutes; every further failure while the window holds five or more pushes it forward
-        // again.
-        if (state.Failures.Count >= _s.MaxFailuresPerWindow)
-            state.LockoutUntil = now + _s.LockoutDuration;
-        return state.Failures.Count;
+            // Prune attempts outside the window, then re-check the lockout budget and extend the
+            // lockout if the window is still saturated.
+            var cutoff = now - _s.Window;
+            state.Failures.RemoveAll(t => t < cutoff);
+            // With defaults, the fifth failure within 15 minutes sets LockoutUntil to now plus 15
+            // minutes; every further failure while the window holds five or more pushes it forward
+            // again.
+            if (state.Failures.Count >= _s.MaxFailuresPerWindow)
+                state.LockoutUntil = now + _s.LockoutDuration;
+            return state.Failures.Count;
+        }
     }
 
     /// <summary>Forget any failures for an IP that just signed in successfully.</summary>

@@ -19,9 +19,13 @@ internal sealed class PlayerListTracker : IPlayerList, IDisposable
     public PlayerListTracker(IEventBus bus)
     {
         // Backfill from the recent-events ring so players who connected before this tracker
-        // was created still show up.
-        foreach (var e in bus.RecentEvents()) Handle(e);
-        _sub = bus.Subscribe(Handle);
+        // was created still show up. Subscribing first misses nothing published in between; the
+        // lock holds those events back until the backfill is done.
+        lock (_gate)
+        {
+            _sub = bus.Subscribe(Handle);
+            foreach (var e in bus.RecentEvents()) Handle(e);
+        }
     }
 
     public IReadOnlyList<PlayerInfo> Snapshot()
@@ -94,10 +98,10 @@ internal sealed class PlayerNameObservedSubscriber : IDisposable
 
     public PlayerNameObservedSubscriber(IEventBus bus, IPlayerNameLookup names)
     {
-        // Replaying before subscribing can record the same name twice or miss one published in
-        // between.
-        foreach (var e in bus.RecentEvents()) Handle(e, names);
+        // Subscribing before replaying misses no name published in between, though it can record
+        // the same name twice.
         _subscription = bus.Subscribe(e => Handle(e, names));
+        foreach (var e in bus.RecentEvents()) Handle(e, names);
     }
 
     private static void Handle(ServerEvent evt, IPlayerNameLookup names)

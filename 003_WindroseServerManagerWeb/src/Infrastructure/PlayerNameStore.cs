@@ -186,7 +186,9 @@ internal sealed class PlayerNameStore : IPlayerNameLookup
         }
         catch
         {
-            // unreadable file -> keep the current profiles
+            // unreadable file -> keep the current profiles, and set the file aside so the next
+            // save does not overwrite it
+            File.Move(_path, _path + ".corrupt", overwrite: true);
         }
     }
 

@@ -12,6 +12,7 @@ namespace WindroseServerManager.Web.Infrastructure;
 internal sealed class ServerStatusTracker : IServerStatus, IDisposable
 {
     private readonly IDisposable _subscription;
+    private readonly object _gate = new();
 
     public bool RconConnected { get; private set; }
     public DateTimeOffset? LastRconConnectedAt { get; private set; }
@@ -31,16 +32,19 @@ internal sealed class ServerStatusTracker : IServerStatus, IDisposable
     public ServerStatusTracker(IEventBus bus)
     {
         ManagerStartedAt = DateTimeOffset.UtcNow;
-        // Replaying history before subscribing means state set by earlier events is in place from
-        // construction on.
-        foreach (ServerEvent evt in bus.RecentEvents())
-            HandleEvent(evt);
-        // An event published between the history read and the subscription is never seen.
-        _subscription = bus.Subscribe(HandleEvent);
+        // Subscribing before replaying history means no event published in between is missed, and
+        // the lock holds those back until the replay has put the earlier state in place.
+        lock (_gate)
+        {
+            _subscription = bus.Subscribe(HandleEvent);
+            foreach (ServerEvent evt in bus.RecentEvents())
+                HandleEvent(evt);
+        }
     }
 
     private void HandleEvent(ServerEvent evt)
     {
+        lock (_gate)
         switch (evt)
         {
             case RconConnected c:

@@ -162,14 +162,15 @@ public class Announce : ComponentBase
         try
         {
             // The post is made with the values as they are now; edits made during the await do not
-            // change the message being sent.
-            var r = await Announcer.SendAsync(_channel, _title, _message);
+            // change the message being sent, nor what is audited and shown for it.
+            string channel = _channel, message = _message;
+            var r = await Announcer.SendAsync(channel, _title, message);
             if (r.Ok)
             {
                 // Only successful sends are audited, and only the message length is recorded, not
                 // its text.
-                Audit.Log("announce.send", _channel, $"len={_message.Length}");
-                _lastResult = $"✓ Posted to '{_channel}' (HTTP {r.StatusCode})";
+                Audit.Log("announce.send", channel, $"len={message.Length}");
+                _lastResult = $"✓ Posted to '{channel}' (HTTP {r.StatusCode})";
                 _lastError = false;
                 // Inputs are cleared only on success. On failure they stay so the admin can retry.
                 _message = ""; _title = "";

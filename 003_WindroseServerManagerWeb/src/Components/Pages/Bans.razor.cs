@@ -180,12 +180,12 @@ public class Bans : ComponentBase
 
     /// <summary>
     /// Asks the browser to confirm. If the JS call fails (for example during prerender or after the
-    /// circuit drops), the action goes ahead as if confirmed.
+    /// circuit drops), the action does not go ahead.
     /// </summary>
     private async Task<bool> Confirm(string message)
     {
         try { return await JS.InvokeAsync<bool>("confirm", message); }
-        catch { return true; }
+        catch { return false; }
     }
 
     private async Task OnRefresh()
@@ -232,11 +232,11 @@ public class Bans : ComponentBase
                 ? $"ban {_accountId.Trim()}"
                 : $"ban {_accountId.Trim()} {_reason.Trim()}";
             var resp = await Rcon.ExecuteAsync(cmd);
-            _lastResult = $"✓ {resp.Trim()}";
             _lastError = false;
             // Reloads the list so the table reflects the change. If that refresh fails, its error
-            // replaces the success message and _lastError becomes true.
+            // stays shown and _lastError becomes true; otherwise the command's reply is shown.
             await OnRefresh();
+            if (!_lastError) _lastResult = $"✓ {resp.Trim()}";
         }
         catch (Exception ex)
         {
@@ -269,9 +269,9 @@ public class Bans : ComponentBase
         try
         {
             var resp = await Rcon.ExecuteAsync($"unban {accountId}");
-            _lastResult = $"✓ {resp.Trim()}";
             _lastError = false;
             await OnRefresh();
+            if (!_lastError) _lastResult = $"✓ {resp.Trim()}";
         }
         catch (Exception ex)
         {

@@ -101,10 +101,10 @@ public partial class Home : IDisposable
 
     private async Task<bool> Confirm(string message)
     {
-        // If the JS confirm call throws, this returns true, so the action goes ahead without the
-        // prompt being shown.
+        // If the JS confirm call throws, this returns false, so the action does not go ahead
+        // without the prompt being shown.
         try { return await JS.InvokeAsync<bool>("confirm", message); }
-        catch { return true; }
+        catch { return false; }
     }
 
     /// <summary>
@@ -188,12 +188,15 @@ public partial class Home : IDisposable
 
     private void OnEvent(ServerEvent evt)
     {
-        _recent.AddFirst(evt);
-        while (_recent.Count > MaxOnPage)
-            _recent.RemoveLast();
         // Bus dispatches on an arbitrary thread; InvokeAsync hops back
-        // onto the Blazor renderer's sync context before re-rendering.
-        _ = InvokeAsync(StateHasChanged);
+        // onto the Blazor renderer's sync context before changing the list and re-rendering.
+        _ = InvokeAsync(() =>
+        {
+            _recent.AddFirst(evt);
+            while (_recent.Count > MaxOnPage)
+                _recent.RemoveLast();
+            StateHasChanged();
+        });
     }
 
     public void Dispose()

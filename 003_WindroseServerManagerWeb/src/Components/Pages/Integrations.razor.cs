@@ -281,9 +281,9 @@ public class Integrations : ComponentBase
                 builder.OpenElement(129, "td");
                 foreach (var channelName in rule.Channels)
                 {
-                    // A "*" entry is shown as unconfigured unless a channel is literally named
-                    // "*", because the configured set holds real names only.
-                    bool isConfigured = configured.Contains(channelName);
+                    // A "*" entry matches every channel, so it is shown as configured, as it is
+                    // never reported missing above.
+                    bool isConfigured = channelName == "*" || configured.Contains(channelName);
                     builder.OpenElement(130, "span");
                     builder.AddAttribute(131, "style", "margin-right:6px; padding:1px 6px; border-radius:3px; background:"
                         + (isConfigured ? "var(--color-success-bg)" : "var(--color-warning-bg)")
@@ -295,7 +295,7 @@ public class Integrations : ComponentBase
                 builder.AddMarkupContent(133, "\n                        ");
                 builder.OpenElement(134, "td");
                 // A rule with no channels at all passes All() and shows as "all configured".
-                if (rule.Channels.All(c => configured.Contains(c)))
+                if (rule.Channels.All(c => c == "*" || configured.Contains(c)))
                 {
                     builder.AddMarkupContent(135, "<span style=\"color: var(--color-success);\">✓ all configured</span>");
                 }
@@ -430,7 +430,7 @@ public class Integrations : ComponentBase
 
     /// <summary>
     /// If the JS call throws (for example during prerender or after the circuit drops), this
-    /// returns true, so the delete goes ahead without a prompt.
+    /// returns false, so nothing is deleted without a prompt.
     /// </summary>
     private async Task<bool> Confirm(string message)
     {
@@ -440,7 +440,7 @@ public class Integrations : ComponentBase
         }
         catch
         {
-            return true;
+            return false;
         }
     }
 

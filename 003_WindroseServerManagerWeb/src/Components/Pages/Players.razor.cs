@@ -391,13 +391,13 @@ public class Players : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Any exception from the browser confirm dialog counts as approval. The kick or ban then
-    /// proceeds without a prompt.
+    /// Any exception from the browser confirm dialog counts as refusal. The kick or ban then
+    /// does not proceed without a prompt.
     /// </summary>
     private async Task<bool> Confirm(string msg)
     {
         try { return await JS.InvokeAsync<bool>("confirm", msg); }
-        catch { return true; }  // SignalR circuit blip — default to allow (audit log still records)
+        catch { return false; }
     }
 
     /// <summary>

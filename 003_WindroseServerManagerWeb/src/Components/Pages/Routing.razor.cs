@@ -249,10 +249,10 @@ public class Routing : Microsoft.AspNetCore.Components.ComponentBase
     private async System.Threading.Tasks.Task<bool> Confirm(string m)
     {
         // If the JS confirm call throws (for example, no browser connection during prerender),
-        // this returns true, so the reset goes ahead without a prompt. Callers cannot tell a
-        // declined prompt from one that never ran.
+        // this returns false, so the reset does not go ahead. Callers cannot tell a declined
+        // prompt from one that never ran.
         try { return await JS.InvokeAsync<bool>("confirm", m); }
-        catch { return true; }
+        catch { return false; }
     }
     [Microsoft.AspNetCore.Components.Inject]
     private Microsoft.JSInterop.IJSRuntime JS { get; set; }

@@ -126,10 +126,9 @@ public partial class Schedules : ComponentBase
 
     private async Task<bool> TryConfirm(string m)
     {
-        // If the browser call fails, the answer is taken as confirmed and the delete goes ahead
-        // without a prompt.
+        // If the browser call fails, the answer is taken as declined and nothing is deleted.
         try { return await JS.InvokeAsync<bool>("confirm", m); }
-        catch { return true; }
+        catch { return false; }
     }
 
     private void OnToggleEnabled(string id, bool enabled)
