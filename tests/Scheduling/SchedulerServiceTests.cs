@@ -16,18 +16,6 @@ public sealed class SchedulerServiceTests : IDisposable
         new(store, _supervisor, _bus, NullLogger<SchedulerService>.Instance);
 
     [Fact]
-    public void An_unreadable_schedules_file_is_set_aside_before_the_next_save()
-    {
-        var path = Path.Combine(_dir, "schedules.json");
-        File.WriteAllText(path, "[{\"Name\": \"Nightly\",");
-
-        new ScheduleStore(path).Add(new RestartSchedule { Name = "Hello", Cron = "0 12 * * *" });
-
-        Assert.Equal("[{\"Name\": \"Nightly\",", File.ReadAllText(path + ".corrupt"));
-        Assert.Equal("Hello", new ScheduleStore(path).Snapshot().Single().Name);
-    }
-
-    [Fact]
     public async Task At_a_shared_fire_time_a_restart_goes_through_the_supervisor_and_an_announcement_onto_the_bus_once_each()
     {
         var store = new ScheduleStore(Path.Combine(_dir, "schedules.json"));

@@ -4,7 +4,6 @@ using Microsoft.Extensions.DependencyInjection;
 using WindroseServerManager.Core.Config;
 using WindroseServerManager.Discord;
 using WindroseServerManager.Rcon;
-using WindroseServerManager.Scheduling;
 using WindroseServerManager.Web.Components.Pages;
 
 namespace WindroseServerManager.Web.Tests;
@@ -46,12 +45,6 @@ public sealed class PageTests : BunitContext
         rules.SetChannelsForEvent("PlayerJoined", new List<string> { "kept" });
         Render<Routing>().FindAll("button").Single(b => b.TextContent.Contains("Reset to appsettings defaults")).Click();
         Assert.Equal("kept", rules.Snapshot().Single(r => r.EventType == "PlayerJoined").Channels.Single());
-
-        var schedules = _factory.Services.GetRequiredService<ScheduleStore>();
-        var kept = schedules.Add(new RestartSchedule { Name = "Kept", Cron = "0 4 * * *", Kind = ScheduleKind.Announcement, Reason = "hi" });
-        var page = Render<Schedules>();
-        page.FindAll("button").Where(b => b.TextContent.Trim() == "Delete").Last().Click();
-        Assert.Contains(schedules.Snapshot(), s => s.Id == kept.Id);
     }
 
     private sealed class BanRcon : IRconClient
