@@ -53,7 +53,7 @@ internal sealed class DiscordAnnouncer : IDiscordAnnouncer
                     // A blank title gets a default so the embed always has a heading.
                     Title = string.IsNullOrWhiteSpace(title) ? "📣 Announcement" : title,
                     Description = message,
-                    Color = 3447003,
+                    Color = DiscordEmbedFormatter.Blue,
                     Timestamp = DateTimeOffset.UtcNow.ToString("o"),
                     Footer = new DiscordEmbedFooter { Text = "Manual announcement" },
                 },

@@ -15,7 +15,7 @@ internal static class DiscordEmbedFormatter
     private const int Green = 0x2ECC71;
     private const int Red = 0xE74C3C;
     private const int Yellow = 0xF1C40F;
-    private const int Blue = 0x3498DB;
+    internal const int Blue = 0x3498DB;
     private const int Cyan = 0x1ABC9C;
     private const int Grey = 0x95A5A6;
     private const int Orange = 0xE67E22;

@@ -8,7 +8,7 @@ using WindroseServerManager.Discord;
 namespace WindroseServerManager.Web.Components.Pages;
 
 [Microsoft.AspNetCore.Components.Route("/routing")]
-[__PrivateComponentRenderModeAttribute]
+[InteractiveServerRenderMode]
 public class Routing : Microsoft.AspNetCore.Components.ComponentBase
 {
     /// <summary>
@@ -276,9 +276,8 @@ public class Routing : Microsoft.AspNetCore.Components.ComponentBase
     private List<string> _editingChannels = new List<string>();
     private string _message = "";
 
-    private sealed class __PrivateComponentRenderModeAttribute : Microsoft.AspNetCore.Components.RenderModeAttribute
+    private sealed class InteractiveServerRenderModeAttribute : Microsoft.AspNetCore.Components.RenderModeAttribute
     {
-        private static Microsoft.AspNetCore.Components.IComponentRenderMode ModeImpl => Microsoft.AspNetCore.Components.Web.RenderMode.InteractiveServer;
-        public override Microsoft.AspNetCore.Components.IComponentRenderMode Mode => ModeImpl;
+        public override Microsoft.AspNetCore.Components.IComponentRenderMode Mode => Microsoft.AspNetCore.Components.Web.RenderMode.InteractiveServer;
     }
 }

@@ -61,16 +61,16 @@ public partial class Schedules : ComponentBase
     /// Next occurrence after the first one, for the "Then" preview; the search starts one second
     /// past the first fire so it does not return the same instant again.
     /// </summary>
-    private static DateTimeOffset? TryNext2(string cron)
+    private static DateTimeOffset? TrySecondNext(string cron)
     {
-        DateTimeOffset? n1 = TryNext(cron);
-        if (n1 is null) return null;
+        DateTimeOffset? first = TryNext(cron);
+        if (first is null) return null;
         try
         {
             CronExpression expr = CronExpression.Parse(cron);
-            // Search from just after n1, not from n1 itself, so the next match comes back and not
-            // n1 again.
-            return expr.GetNextOccurrence(n1.Value.AddSeconds(1), TimeZoneInfo.Local);
+            // Search from just after first, not from first itself, so the next match comes back and
+            // not first again.
+            return expr.GetNextOccurrence(first.Value.AddSeconds(1), TimeZoneInfo.Local);
         }
         catch { return null; }
     }
